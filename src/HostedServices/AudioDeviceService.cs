@@ -65,12 +65,12 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
         _deviceEnumerator = new MMDeviceEnumerator();
 
         _apiService = apiService;
+        // The handler is attached whatever the API answers below.
+        socketMessageChannel.UserDataUpdated += SocketMessageChannelOnUserDataUpdated;
         // The allowed list is fetched synchronously here, before StartAsync runs.
         var response = _apiService.GetAllowedDevices();
         if (response == null || response.Count == 0)
         {
-            // With an empty or null response the constructor returns here, so the UserDataUpdated
-            // handler is attached only when at least one allowed device was loaded.
             return;
         }
 
@@ -82,7 +82,6 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
                                               device.Brand + " " + device.Model);
         }
 
-        socketMessageChannel.UserDataUpdated += SocketMessageChannelOnUserDataUpdated;
         _logger.LogInformation($"Dispositivos adicionados via api {response.Count}");
     }
 

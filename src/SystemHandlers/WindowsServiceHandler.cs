@@ -27,7 +27,7 @@ public static class WindowsServiceHandler
         catch (Exception ex)
         {
             logger.LogError(ex, "Fail to RestartAudioService");
-            return Task.FromResult(true);
+            return Task.FromResult(false);
         }
     }
 }
