@@ -30,8 +30,8 @@ namespace MelleVo.Proctoring.ApiServices
         AccessTokenResponse _accessToken;
         private readonly ILogger<ApiServiceClient> _logger;
 
-        private const string ApiHost = "https://api.exam-service.example";
-        private const string LoginHost = "https://login.exam-service.example";
+        private readonly string ApiHost = Environment.GetEnvironmentVariable("PROCTORING_API_HOST") ?? "https://api.exam-service.example";
+        private readonly string LoginHost = Environment.GetEnvironmentVariable("PROCTORING_LOGIN_HOST") ?? "https://login.exam-service.example";
         private const string LoginClientSecret = "<client-secret>";
 
         /// <summary>
