@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using MelleVo.Proctoring.AudioDeviceMonitoring;
 using MelleVo.Proctoring.Models;
 using MelleVo.Proctoring.SystemHandlers;
@@ -46,7 +47,17 @@ public class AudioDeviceServiceTests
     [Fact]
     public async Task UserData_ReportsUnknownDevicesWithUserAndMachine()
     {
-        await using var run = await ProgramRun.Start();
+        // The API approves nothing, and only the unknown USB adapter is plugged in.
+        var noneApproved = Path.GetTempFileName();
+        File.WriteAllText(noneApproved, File.ReadAllText("data.json").Replace("\"approved\": true", "\"approved\": false"));
+        await using var run = await ProgramRun.Start(file =>
+        {
+            var json = JsonNode.Parse(file)!;
+            var adapter = json["endpoints"]![2]!.DeepClone();
+            json["endpoints"] = new JsonArray(adapter);
+            json["default"] = adapter["id"]!.GetValue<string>();
+            return json.ToJsonString();
+        }, null, "--DataFile=" + noneApproved);
         await run.Next("available-devices");
 
         run.Send("user-data", new { id = 42 });

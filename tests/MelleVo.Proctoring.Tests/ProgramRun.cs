@@ -22,7 +22,7 @@ public sealed class ProgramRun : IAsyncDisposable
         "--ApplicationInsights:EnableAzureInstanceMetadataTelemetryModule=false",
     };
 
-    private static readonly TextWriter ConsoleOut = Console.Out;
+    private readonly TextWriter _consoleOut = Console.Out;
     private readonly StreamWriter _input;
     private readonly StreamReader _output;
     private readonly Task _run;
@@ -46,9 +46,9 @@ public sealed class ProgramRun : IAsyncDisposable
         _run = Program.CreateHostBuilder(LocalTelemetry).Build().RunAsync();
     }
 
-    public static async Task<ProgramRun> Start(Func<string, string>? endpoints = null, string? apiHost = null)
+    public static async Task<ProgramRun> Start(Func<string, string>? endpoints = null, string? apiHost = null, params string[] apiArgs)
     {
-        var api = await StartApi();
+        var api = await StartApi(apiArgs);
         Environment.SetEnvironmentVariable("PROCTORING_API_HOST", apiHost ?? api.Urls.First());
         Environment.SetEnvironmentVariable("PROCTORING_LOGIN_HOST", apiHost ?? api.Urls.First());
         return new ProgramRun(api, endpoints);
@@ -117,7 +117,7 @@ public sealed class ProgramRun : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Close();
-        Console.SetOut(ConsoleOut);
+        Console.SetOut(_consoleOut);
         await Api.DisposeAsync();
         File.Delete(EndpointFile);
     }
