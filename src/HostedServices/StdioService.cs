@@ -36,9 +36,9 @@ public class StdioService : IHostedService
         // asked for; Console.In reads synchronously even when called as async, hence Task.Run.
         _lifetime.ApplicationStarted.Register(() => Task.Run(() => ReadMessagesAsync(input, _stopping.Token)));
 
-        await Send<object?>(MessageType.Connected, null);
-        await Send(MessageType.CurrentPath, AppContext.BaseDirectory);
-        await Send(MessageType.CurrentVersion, _socketMessageChannel.Version);
+        await _socketMessageChannel.SendAsync<object?>(MessageType.Connected, null, _stopping.Token);
+        await _socketMessageChannel.SendAsync(MessageType.CurrentPath, AppContext.BaseDirectory, _stopping.Token);
+        await _socketMessageChannel.SendAsync(MessageType.CurrentVersion, _socketMessageChannel.Version, _stopping.Token);
     }
 
     public async Task StopAsync(CancellationToken cancellationToken)
@@ -87,7 +87,7 @@ public class StdioService : IHostedService
         switch (message?.Data?.Type)
         {
             case MessageType.RequestAvailableDevices:
-                await Send(MessageType.AvailableDevices, _socketMessageChannel.Devices);
+                await _socketMessageChannel.SendAsync(MessageType.AvailableDevices, _socketMessageChannel.Devices, _stopping.Token);
                 break;
             case MessageType.UserData when line.TryParseAsJson<SocketMessage<UserData>>(out var userData) && userData.Data.Payload != null:
                 _socketMessageChannel.SetUserData(userData.Data.Payload);
@@ -96,16 +96,11 @@ public class StdioService : IHostedService
                 _socketMessageChannel.ProcessToKill.Enqueue(kill.Data.Payload);
                 break;
             case MessageType.RestartAudioServiceRequest:
-                await Send(MessageType.RestartAudioServiceStatus, await WindowsServiceHandler.RestartAudioService(_logger));
+                await _socketMessageChannel.SendAsync(MessageType.RestartAudioServiceStatus, await WindowsServiceHandler.RestartAudioService(_logger), _stopping.Token);
                 break;
             default:
-                await Send(MessageType.UnknownMessageReceived, line);
+                await _socketMessageChannel.SendAsync(MessageType.UnknownMessageReceived, line, _stopping.Token);
                 break;
         }
-    }
-
-    private Task<bool> Send<T>(string type, T payload)
-    {
-        return _socketMessageChannel.AddMessageAsync(new SocketMessage<T>(type, payload).ToJson(), _stopping.Token);
     }
 }
