@@ -241,12 +241,12 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
                 {
                     if (device.Approved)
                     {
-                        MappedAudioDevices.Allowed.TryAdd((device.VendorId + device.DeviceId), device.Brand + " - " + device.Model);
+                        MappedAudioDevices.Allowed.TryAdd((device.VendorId.ToLower() + device.DeviceId.ToLower()), device.Brand + " - " + device.Model);
                     }
                     else
                     {
-                        MappedAudioDevices.Allowed.Remove((device.VendorId + device.DeviceId));
-                        MappedAudioDevices.Blocked.TryAdd((device.VendorId + device.DeviceId), device.Brand + " - " + device.Model);
+                        MappedAudioDevices.Allowed.Remove((device.VendorId.ToLower() + device.DeviceId.ToLower()));
+                        MappedAudioDevices.Blocked.TryAdd((device.VendorId.ToLower() + device.DeviceId.ToLower()), device.Brand + " - " + device.Model);
                     }
                 }
 

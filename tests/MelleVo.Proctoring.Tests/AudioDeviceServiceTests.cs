@@ -70,6 +70,28 @@ public class AudioDeviceServiceTests
     }
 
     [Fact]
+    public async Task UserData_BlocksAnAllowedDeviceTheApiNamesInUpperCase()
+    {
+        await using var run = await ProgramRun.Start();
+        await run.Next("available-devices");
+        // The API now answers for the Sony headset, allowed from the start, in upper case and not
+        // approved.
+        run.Data.Devices[1] = run.Data.Devices[1] with { VendorId = "054C", DeviceId = "0C7F", Approved = false };
+        try
+        {
+            run.Send("user-data", new { id = 0 });
+            run.Send("request-available-devices");
+            var sony = (await run.Next("available-devices")).EnumerateArray().Single(d => d.GetProperty("vendorId").GetString() == "054c");
+            Assert.False(sony.GetProperty("isAuthorized").GetBoolean());
+        }
+        finally
+        {
+            MappedAudioDevices.Allowed["054c0c7f"] = "Sony WH-CH700N";
+            MappedAudioDevices.Blocked.Remove("054c0c7f");
+        }
+    }
+
+    [Fact]
     public async Task DeviceAdded_MakesTheNextRebuildAskTheApi()
     {
         await using var run = await ProgramRun.Start();
