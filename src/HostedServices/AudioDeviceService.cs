@@ -168,6 +168,9 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
 
     private void UpdateState(MMDeviceCollection endpoints, string? defaultDeviceId = null)
     {
+        // Notifications and user data come on different threads; the list is rebuilt by one at a
+        // time.
+        lock (_devicesAvailable)
         try
         {
             // At startup no id is given, so the default multimedia render endpoint counts as
@@ -226,6 +229,7 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
             return;
         }
 
+        lock (_devicesAvailable)
         using (_telemetryClient.StartOperation<RequestTelemetry>("UpdateDevicesInformation"))
         {
             // The user id is set on the shared client context, so it also applies to later

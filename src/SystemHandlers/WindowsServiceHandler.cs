@@ -11,7 +11,7 @@ public static class WindowsServiceHandler
 {
     public static Task<bool> RestartAudioService(ILogger logger)
     {
-        var audioService = new ServiceController("Audiosrv");
+        using var audioService = new ServiceController("Audiosrv");
         try
         {
             audioService.Stop();

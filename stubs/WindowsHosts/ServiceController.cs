@@ -19,7 +19,7 @@ public enum ServiceControllerStatus
     Paused = 7,
 }
 
-public class ServiceController
+public class ServiceController : IDisposable
 {
     private static readonly ConcurrentDictionary<string, ServiceControllerStatus> Statuses = new();
     private readonly string _name;
@@ -37,6 +37,10 @@ public class ServiceController
     public void WaitForStatus(ServiceControllerStatus desiredStatus)
     {
         SpinWait.SpinUntil(() => Statuses[_name] == desiredStatus);
+    }
+
+    public void Dispose()
+    {
     }
 
     private void Change(ServiceControllerStatus from, ServiceControllerStatus to)
