@@ -243,14 +243,16 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
                 // to blocked.
                 foreach (var device in response)
                 {
+                    // Lowercased, as the constructor keys the allowed map.
+                    var key = device.VendorId.ToLower() + device.DeviceId.ToLower();
                     if (device.Approved)
                     {
-                        MappedAudioDevices.Allowed.TryAdd((device.VendorId.ToLower() + device.DeviceId.ToLower()), device.Brand + " - " + device.Model);
+                        MappedAudioDevices.Allowed.TryAdd(key, device.Brand + " - " + device.Model);
                     }
                     else
                     {
-                        MappedAudioDevices.Allowed.Remove((device.VendorId.ToLower() + device.DeviceId.ToLower()));
-                        MappedAudioDevices.Blocked.TryAdd((device.VendorId.ToLower() + device.DeviceId.ToLower()), device.Brand + " - " + device.Model);
+                        MappedAudioDevices.Allowed.Remove(key);
+                        MappedAudioDevices.Blocked.TryAdd(key, device.Brand + " - " + device.Model);
                     }
                 }
 
