@@ -23,6 +23,7 @@ using MelleVo.Proctoring.ApiServices.Model;
 using MelleVo.Proctoring.AudioDeviceMonitoring;
 using MelleVo.Proctoring.Extensions;
 using MelleVo.Proctoring.Models;
+using MelleVo.Proctoring.SocketServer;
 using MelleVo.Proctoring.SystemHandlers;
 
 namespace MelleVo.Proctoring.HostedServices;
@@ -31,8 +32,7 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
 {
     private readonly ISocketMessageChannel _socketMessageChannel;
 
-    private readonly ILogger<AudioDeviceService>?
-            _logger;
+    private readonly ILogger<AudioDeviceService>? _logger;
     private readonly IApiServiceClient _apiService;
     /// <summary>
     /// Rebuilt by every UpdateState and holds only active endpoints that have a friendly name;
@@ -78,7 +78,7 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
         {
             // Keys join the lowercased vendor and device ids, for example "AB" and "CD" give
             // "abcd"; TryAdd keeps the first entry when a key repeats.
-            MappedAudioDevices.Allowed.TryAdd((device.VendorId.ToLower() + device.DeviceId.ToLower()),
+            MappedAudioDevices.Allowed.TryAdd(device.VendorId.ToLower() + device.DeviceId.ToLower(),
                                               device.Brand + " " + device.Model);
         }
 
@@ -133,7 +133,7 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
 
         // The restart result is sent as a bool message before any endpoint is read.
         bool hasSuccessRestart = await WindowsServiceHandler.RestartAudioService(_logger);
-        await _socketMessageChannel.AddMessageAsync(new SocketMessage<bool>("restart-audio-service-status", hasSuccessRestart).ToJson(), cancellationToken);
+        await _socketMessageChannel.AddMessageAsync(new SocketMessage<bool>(MessageType.RestartAudioServiceStatus, hasSuccessRestart).ToJson(), cancellationToken);
 
         // The callback is registered before the first snapshot, so changes made after this point
         // raise notifications.
@@ -273,13 +273,13 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
                 // there is none.
                 var unknownDevices = response
                     .Where(d => d.Id == 0)
-                    .Select(_ => new AudioDeviceCreateRequest()
+                    .Select(device => new AudioDeviceCreateRequest()
                     {
                         Approved = false,
-                        DeviceId = _.DeviceId,
-                        VendorId = _.VendorId,
-                        Brand = _devicesAvailable.FirstOrDefault(d => d.VendorId == _.VendorId && d.ProductId == _.DeviceId)?.Name ?? "",
-                        Model = _devicesAvailable.FirstOrDefault(d => d.VendorId == _.VendorId && d.ProductId == _.DeviceId)?.ShortName ?? "",
+                        DeviceId = device.DeviceId,
+                        VendorId = device.VendorId,
+                        Brand = _devicesAvailable.FirstOrDefault(d => d.VendorId == device.VendorId && d.ProductId == device.DeviceId)?.Name ?? "",
+                        Model = _devicesAvailable.FirstOrDefault(d => d.VendorId == device.VendorId && d.ProductId == device.DeviceId)?.ShortName ?? "",
                         UserId = _socketMessageChannel.UserData.Id,
                         MachineIdentification = MachineInfo.GetMachineIdentification(),
                     })
@@ -326,7 +326,7 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
             return;
         }
 
-        var message = new SocketMessage<AudioDevice>("device-status", currentDevice);
+        var message = new SocketMessage<AudioDevice>(MessageType.DeviceStatus, currentDevice);
         _socketMessageChannel.AddMessageAsync(message.ToJson()).GetAwaiter();
     }
 
@@ -337,7 +337,7 @@ public class AudioDeviceService : IHostedService, IMMNotificationClient
             return;
         }
 
-        var message = new SocketMessage<List<AudioDevice>>("available-devices", currentDevices);
+        var message = new SocketMessage<List<AudioDevice>>(MessageType.AvailableDevices, currentDevices);
         _socketMessageChannel.AddMessageAsync(message.ToJson()).GetAwaiter();
         // Devices is assigned after the message has been queued.
         _socketMessageChannel.Devices = currentDevices;
