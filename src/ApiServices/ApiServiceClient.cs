@@ -38,7 +38,7 @@ namespace MelleVo.Proctoring.ApiServices
         /// UTC time of the last successful login. It is read only while a token is cached, so its
         /// MinValue start never enters the expiry check.
         /// </summary>
-        private DateTime _lastRefreshToken = DateTime.MinValue;
+        private DateTime _lastTokenRefresh = DateTime.MinValue;
 
         /// <summary>
         /// Safely gets an access token for communicating with MelleVo API (if needed)
@@ -49,12 +49,12 @@ namespace MelleVo.Proctoring.ApiServices
             {
                 if (_accessToken != null)
                 {
-                    int expireTime = _accessToken?.ExpiresIn ?? 0;
+                    int expireTime = _accessToken.ExpiresIn;
 
                     // Example: a token fetched at time t with ExpiresIn 300 is reused until t plus
                     // 300 seconds, and the next access after that logs in again. An ExpiresIn of 0
                     // forces a login on every access.
-                    if (_lastRefreshToken.AddSeconds(expireTime) < DateTime.UtcNow)
+                    if (_lastTokenRefresh.AddSeconds(expireTime) < DateTime.UtcNow)
                         _accessToken = GetAccessToken();
 
                     return _accessToken;
@@ -131,7 +131,7 @@ namespace MelleVo.Proctoring.ApiServices
         /// <returns></returns>
         public List<ProcessResponse> GetUnallowedProcesses()
         {
-            var request = new RestRequest($"v1/unallowed-processes");
+            var request = new RestRequest("v1/unallowed-processes");
             return Execute<List<ProcessResponse>>(request);
         }
 
@@ -214,7 +214,7 @@ namespace MelleVo.Proctoring.ApiServices
 
         /// <summary>
         /// Client-credentials login sent as form-encoded fields. On success it stamps
-        /// _lastRefreshToken and returns the body; otherwise it returns null and leaves the stamp
+        /// _lastTokenRefresh and returns the body; otherwise it returns null and leaves the stamp
         /// unchanged.
         /// </summary>
         private AccessTokenResponse GetAccessToken()
@@ -231,7 +231,7 @@ namespace MelleVo.Proctoring.ApiServices
             {
                 // The stamp is taken after the reply arrives, so expiry is counted from receipt
                 // rather than from when the server issued the token.
-                _lastRefreshToken = DateTime.UtcNow;
+                _lastTokenRefresh = DateTime.UtcNow;
                 return result.Data;
             }
 
